@@ -34,8 +34,12 @@ namespace NetWrappers
         public void LoadPDF(object data)
         {
             // A value that is not a byte array becomes null here, and the viewer is still created.
-            // Each call adds another viewer; earlier ones stay in Controls.
+            // Each call replaces the viewer of an earlier call, which is disposed and so leaves Controls.
             var viewer = ceTePDFWrapper.MakeNew(data as byte[]);
+            while (this.Controls.Count > 0)
+            {
+                this.Controls[0].Dispose();
+            }
             viewer.SetBounds(0, 0, this.Bounds.Width, this.Bounds.Height);
             // Whenever the viewer's size changes, it is snapped back to fill this control. Once
             // the size matches, setting it again raises no further event.
