@@ -41,6 +41,8 @@ namespace NetWrappers
                 this.Controls[0].Dispose();
             }
             viewer.SetBounds(0, 0, this.Bounds.Width, this.Bounds.Height);
+            // Anchored on all sides, the viewer grows and shrinks with this control when the host resizes it.
+            viewer.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             // Whenever the viewer's size changes, it is snapped back to fill this control. Once
             // the size matches, setting it again raises no further event.
             viewer.SizeChanged += (s, e) => { viewer?.SetBounds(0, 0, this.Bounds.Width, this.Bounds.Height); };

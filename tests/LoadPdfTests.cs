@@ -36,7 +36,7 @@ namespace NetWrappers.Tests
         }
 
         /// <summary>
-        /// One viewer fills the control, shows both pages, and fills it again after a resize.
+        /// One viewer fills the control, shows both pages, and fills it again after either is resized.
         /// </summary>
         [Fact]
         public void LoadPdfShowsTheDocumentInAViewerThatFillsTheControl()
@@ -48,6 +48,7 @@ namespace NetWrappers.Tests
                 Assert.StartsWith("2 pages", viewer.Text);
 
                 control.Size = new Size(400, 250);
+                Assert.Equal(new Rectangle(0, 0, 400, 250), viewer.Bounds);
                 viewer.Width = 10;
                 Assert.Equal(new Rectangle(0, 0, 400, 250), viewer.Bounds);
             }
