@@ -124,9 +124,9 @@ namespace NetWrappers
             {
                 if (this.Controls != null)
                 {
-                    foreach (var control in this.Controls)
+                    foreach (Control control in this.Controls)
                     {
-                        (control as Control).Dispose();
+                        control.Dispose();
                     }
                 }
             }
