@@ -194,9 +194,9 @@ namespace NetWrappers
                     pdfViewerType.InvokeMember("Open", BindingFlags.InvokeMethod, null, viewer, new object[] { pdfDoc });
                 }
 
-               // Each display option is set only if the property exists and is writable. A missing
-               // one is skipped without error.
-               var tb = pdfViewerType.GetProperty("ShowToolbar", BindingFlags.Instance | BindingFlags.Public);
+                // Each display option is set only if the property exists and is writable. A missing
+                // one is skipped without error.
+                var tb = pdfViewerType.GetProperty("ShowToolbar", BindingFlags.Instance | BindingFlags.Public);
                 if (tb != null && tb.CanWrite)
                 {
                     tb.SetValue(viewer, true, null);
